@@ -15,7 +15,8 @@ namespace BillSyncAutoUpdaterService
     {
         public static bool stoprequested = false;
         private static string[] processesToKill = new string[] { "BillSyncConfig", "BillSyncFormClient", "BillSyncService" };
-        private static string errorLog = "https://updates.example/JobScheduler/LogError";
+        private static string server = Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example";
+        private static string errorLog = server + "/JobScheduler/LogError";
 
         public static void BeginStart()
         {
@@ -53,7 +54,7 @@ namespace BillSyncAutoUpdaterService
             var webClient = new WebClient();
             var assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var targetPath = assemblyFolder + "/Update.zip";
-            var path = "https://updates.example/Applications/BillSync";
+            var path = server + "/Applications/BillSync";
             var packagePath = path + "/Update.zip";
             var currentVersionFile = assemblyFolder + "/Version.txt";
             var updateVersion = webClient.DownloadString(path + "/Version2.txt");
