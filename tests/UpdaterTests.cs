@@ -31,6 +31,7 @@ namespace BillSyncAutoUpdaterService.Tests
         public void Dispose()
         {
             server.Kill();
+            Directory.Delete(Folder, true);
         }
     }
 
