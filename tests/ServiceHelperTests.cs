@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.ServiceProcess;
 using Xunit;
 
 // the updater's folder, with the stand-in sc.exe's records and lock files, is shared
@@ -58,8 +59,7 @@ namespace BillSyncAutoUpdaterService.Tests
             if (ServiceHelper.IsServiceStarted(name))
             {
                 Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(folder, name + ".lock")))).Kill();
-                for (var i = 0; i < 100 && ServiceHelper.IsServiceStarted(name); i++)
-                    System.Threading.Thread.Sleep(100);
+                new ServiceController(name).WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
             }
         }
     }

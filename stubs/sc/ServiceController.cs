@@ -108,8 +108,9 @@ namespace System.ServiceProcess
             if (service.Status == ServiceControllerStatus.Running)
                 return 1056; // it runs already
             // a lock file left by a killed service: mono-service does not start beside one
-            File.Delete(ServiceController.FilePath(name, ".lock"));
-            Process.Start("mono-service", "-l:" + ServiceController.FilePath(name, ".lock") + " \"" + binPath + "\"").WaitForExit();
+            var lockFile = ServiceController.FilePath(name, ".lock");
+            File.Delete(lockFile);
+            Process.Start("mono-service", "-l:" + lockFile + " \"" + binPath + "\"").WaitForExit();
             try
             {
                 service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
