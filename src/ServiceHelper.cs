@@ -14,8 +14,8 @@ namespace BillSyncAutoUpdaterService
         {
             if (!Exists(serviceName))
                 return false;
-            var sc = new ServiceController(serviceName);
-            return sc != null && sc.Status == ServiceControllerStatus.Running;
+            using (var sc = new ServiceController(serviceName))
+                return sc != null && sc.Status == ServiceControllerStatus.Running;
         }
 
         public static bool Exists(string serviceName)
@@ -36,16 +36,18 @@ namespace BillSyncAutoUpdaterService
         {
             if (Exists(serviceName))
             {
-                var sc = new ServiceController(serviceName);
-                if (sc != null && sc.Status == ServiceControllerStatus.Stopped)
+                using (var sc = new ServiceController(serviceName))
                 {
-                    sc.Start();
-                    try
+                    if (sc != null && sc.Status == ServiceControllerStatus.Stopped)
                     {
-                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
-                    }
-                    catch
-                    {
+                        sc.Start();
+                        try
+                        {
+                            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
             }

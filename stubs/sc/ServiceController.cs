@@ -15,7 +15,7 @@ namespace System.ServiceProcess
 
     public enum ServiceControllerStatus { Stopped = 1, Running = 4 }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private static readonly string folder = Path.GetDirectoryName(typeof(ServiceController).Assembly.Location);
 
@@ -67,6 +67,11 @@ namespace System.ServiceProcess
                 }
                 Thread.Sleep(100);
             }
+        }
+
+        // holds no handle: each call reads the records afresh
+        public void Dispose()
+        {
         }
 
         internal static string FilePath(string name, string extension)
