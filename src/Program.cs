@@ -62,7 +62,7 @@ namespace BillSyncAutoUpdaterService
 
         private static void CreateShortcut(string fileName)
         {
-            object shDesktop = (object)"Desktop";
+            object shDesktop = "Desktop";
             WshShell shell = new WshShell();
             string shortcutAddress = (string)shell.SpecialFolders.Item(ref shDesktop) + "\\BillSync.lnk";
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutAddress);
@@ -76,8 +76,7 @@ namespace BillSyncAutoUpdaterService
         {
             get
             {
-                var codeBase = AssemblyFilePath();
-                return Path.GetDirectoryName(codeBase);
+                return Path.GetDirectoryName(AssemblyFilePath());
             }
         }
 
@@ -89,9 +88,8 @@ namespace BillSyncAutoUpdaterService
         private static string AssemblyFilePath()
         {
             var codeBase = Assembly.GetExecutingAssembly().CodeBase;
-            var codeBasePath = new UriBuilder(codeBase);
-            var codeBaseFilePath = Uri.UnescapeDataString(codeBasePath.Path);
-            return codeBaseFilePath;
+            var codeBaseUri = new UriBuilder(codeBase);
+            return Uri.UnescapeDataString(codeBaseUri.Path);
         }
     }
 }
