@@ -28,7 +28,7 @@ namespace BillSyncAutoUpdaterService
             if (!Exists(serviceName))
             {
                 StartProcess("sc.exe",string.Format("create {0} binpath=\"{1}\" start=delayed-auto", serviceName, binPath));
-                StartProcess("sc.exe",string.Format("start {0}", serviceName, binPath));
+                StartProcess("sc.exe",string.Format("start {0}", serviceName));
             }
         }
 
